@@ -85,7 +85,7 @@ public sealed class SynthTests : IDisposable
         var output = Run("list");
         Assert.Contains("Skipped " + Path.Combine("hits", "broken.json"), output);
         Assert.Contains("Loaded 11 modules from hits/.", output);
-        Assert.DoesNotContain("Broken", output.Replace("broken.json", ""));
+        Assert.DoesNotContain("Broken", output);
     }
 
     [Fact]
