@@ -614,7 +614,7 @@ static class Synth
         if (module.Gap > 0) Voice((int)(SampleRate * module.Gap), module.DubRatio, 0.75);
 
         // Normalize the peak to 0.9 of full scale.
-        var peak = (float)samples.Select(Math.Abs).DefaultIfEmpty(0).Max();
+        var peak = samples.Select(Math.Abs).DefaultIfEmpty(0).Max();
         // Skipped on near-silence, so an empty or all-zero buffer is not divided by zero.
         // Otherwise the loudest sample lands at ±0.9.
         if (peak > 1e-6f) for (var i = 0; i < samples.Length; i++) samples[i] *= 0.9f / peak;
