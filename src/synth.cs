@@ -573,7 +573,7 @@ static class Synth
         void Voice(int start, double ratio, double gain)
         {
             var phase = 0.0;
-            var smear = 0.0;
+            var partialPhase = 0.0;
             var high = 0.0;
             var last = 0.0;
             // This is a one-pole high-pass: high = keep·(high + x − last). keep must stay below 1
@@ -583,16 +583,16 @@ static class Synth
             for (var i = start; i < count; i++)
             {
                 var time = (i - start) / (double)SampleRate;
-                var dust = noise();
-                high = keep * (high + dust - last);
-                last = dust;
+                var noiseSample = noise();
+                high = keep * (high + noiseSample - last);
+                last = noiseSample;
                 var frequency = Math.Clamp(p["toneFreq"].At(time) * ratio, 1, 20000);
                 phase += 2 * Math.PI * frequency / SampleRate;
                 // The second partial runs at 1.5× the tone frequency. It is only mixed in for the
                 // cowbell shape.
-                smear += 2 * Math.PI * frequency * 1.5 / SampleRate;
+                partialPhase += 2 * Math.PI * frequency * 1.5 / SampleRate;
                 var tone = module.Shape.Equals("cowbell", StringComparison.OrdinalIgnoreCase)
-                    ? 0.65 * Math.Sin(phase) + 0.35 * Math.Sin(smear)
+                    ? 0.65 * Math.Sin(phase) + 0.35 * Math.Sin(partialPhase)
                     : Math.Sin(phase);
                 // Tanh soft-clips the tone. The 1.6 gain pushes the sine into saturation, so the
                 // peak is about 0.92 instead of 1.
@@ -603,7 +603,7 @@ static class Synth
                 samples[i] += (float)(gain * (
                     high * p["noiseMix"].Current * Math.Exp(-time * p["noiseDecay"].Current) +
                     tone * p["toneMix"].Current * Math.Exp(-time * p["toneDecay"].Current) +
-                    dust * p["click"].Current * Math.Exp(-time * module.Attack)));
+                    noiseSample * p["click"].Current * Math.Exp(-time * module.Attack)));
             }
         }
 
