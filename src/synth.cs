@@ -361,8 +361,8 @@ static class Synth
                     case "reload": EnsureModules(); break;
                     case "reset":
                         // Builds fresh dictionaries so later edits to Tool cannot reach Factory.
-                        foreach (var (name, params_) in Factory)
-                            Tool[name] = new Dictionary<string, Param>(params_, StringComparer.OrdinalIgnoreCase);
+                        foreach (var (name, parameters) in Factory)
+                            Tool[name] = new Dictionary<string, Param>(parameters, StringComparer.OrdinalIgnoreCase);
                         foreach (var (name, noise) in FactoryNoise) NoiseFor[name] = noise;
                         Console.WriteLine("Factory defaults restored.");
                         break;
@@ -626,14 +626,14 @@ static class Synth
         var folder = Path.GetDirectoryName(Path.GetFullPath(path));
         if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
         using var file = new StreamWriter(path);
-        foreach (var (tool, params_) in Tool)
+        foreach (var (tool, parameters) in Tool)
         {
             file.WriteLine("[" + tool + "]");
             file.WriteLine("noise=" + NoiseFor.GetValueOrDefault(tool, "white"));
             // Each line uses the same "key=values" form that Load reads. A curve is written as
             // "curve <seed>", so a reload keeps the seed but the recipe comes from the module
             // file.
-            foreach (var (k, p) in params_) file.WriteLine(k + "=" + p.Format());
+            foreach (var (k, p) in parameters) file.WriteLine(k + "=" + p.Format());
             file.WriteLine();
         }
         Console.WriteLine("Saved " + path);
